@@ -102,7 +102,7 @@ public class GitHelper
     public static Task<ProcessAsyncHelper.Result> RunAsync(string args = "", string workingDirectory = null) {
         try {
            return ProcessAsyncHelper.RunAsync(new ProcessStartInfo {
-                    FileName = "git.exe",
+                    FileName = "git",
                     Arguments = args,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,

@@ -11,7 +11,7 @@ public class UnityEditorControl
 {
     
     public static bool OpenProject(string path) {
-        if (!Utilities.FolderIsUnityProject(path)) {
+        if (!VRC.PackageManagement.Core.Utilities.FolderIsUnityProject(path)) {
             return false;
         }
         Process process = MakeNewUnityProcess();

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityWindowServer;
+using static VRC.PackageManagement.UnityWindowServer;
 using VRC.CreatorCompanion.Core;
 using VRC.PackageManagement.Core;
 using VRC.PackageManagement.Core.Types;

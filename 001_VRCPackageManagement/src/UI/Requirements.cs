@@ -11,6 +11,7 @@ using VRC.PackageManagement.Core.Types;
 using VRC.PackageManagement.FSM;
 using VRC.PackageManagement.FSM.Controllers.Persistent;
 using VRC.PackageManagement.UI;
+using Utilities = VRC.PackageManagement.Core.Utilities;
 
 namespace VRC.PackageManagement.UI
 {

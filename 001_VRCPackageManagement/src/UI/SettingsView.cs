@@ -10,6 +10,7 @@ using SFB;
 using VRC.CreatorCompanion.Core;
 using VRC.PackageManagement.Core;
 using VRC.PackageManagement.FSM;
+using Utilities = VRC.PackageManagement.Core.Utilities;
 
 namespace VRC.PackageManagement.UI
 {
