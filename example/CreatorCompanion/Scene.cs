@@ -69,9 +69,11 @@ public static class Scene
                 .Where(f => f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType));
             foreach (var field in fields.Where(f => (UnityEngine.Object)f.GetValue(component) == null))
             {
+                // A view's modal texts sit inside its modal window.
+                var modalWindow = field.Name.StartsWith("modal") ? type.GetField("modalWindow")?.GetValue(component) as GameObject : null;
                 var made = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
                     ? Make(PrefabContainer(), field.Name, PrefabRows.TryGetValue(field.Name, out var row) ? row : typeof(Button))
-                    : Make(component.transform, field.Name, field.FieldType);
+                    : Make((modalWindow ?? component.gameObject).transform, field.Name, field.FieldType);
                 field.SetValue(component, field.FieldType == typeof(GameObject) ? made.gameObject : (object)made);
             }
         }
@@ -137,7 +139,7 @@ public static class Scene
 
     /// <summary>
     /// Every active object that shows text or takes a click, under a shown view, the modal or the curtain:
-    /// one line each, as PATH: text, after a "== name" line for each of those.
+    /// one line each, as PATH: text, after a "== name" line for each of those; "== end of screen" closes it.
     /// </summary>
     public static string Describe()
     {
@@ -147,7 +149,7 @@ public static class Scene
             text.AppendLine($"== {root.name}");
             Describe(root, root.name, text);
         }
-        return text.ToString().TrimEnd();
+        return text.Append("== end of screen").ToString();
     }
 
     static void Describe(GameObject go, string path, StringBuilder text)
@@ -180,6 +182,6 @@ public static class Scene
         if (go.GetComponent<Text>() is Text label && label.text.Length > 0) return label.text;
         if (go.GetComponent<TMPro.TextMeshProUGUI>() is TMPro.TextMeshProUGUI tmp && tmp.text.Length > 0) return tmp.text;
         if (go.GetComponent<IPointerClickHandler>() != null) return "(clickable)";
-        return null;
+        return go.GetComponent<Image>() is Image image ? $"(image {image.color})" : null;
     }
 }
