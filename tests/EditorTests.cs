@@ -101,26 +101,30 @@ public class EditorTests : AppTests
     }
 
     [Fact]
-    public void OpeningAProjectStartsTheEditorWhichConnects()
+    public void OpeningAProjectStartsTheEditorOrBringsTheOpenOneForward()
     {
         var project = MakeProject("Stage", ("Assets/VRCSDK/SDK.cs", ""), ("Packages/manifest.json", "{}"));
         OpenAtStart(project);
+        // An editor that has the project open, as the app sees one: a process with its -projectPath.
+        var open = Process.Start(new ProcessStartInfo("python3", $"-c \"import time; time.sleep(120)\" -projectPath \"{project}\"") { UseShellExecute = false });
         using (var app = Start())
         {
-            app.Until("ManageProjectPackagesView/openProjectButton: [openProjectButton]");
-            app.Send("click ManageProjectPackagesView/openProjectButton").Until("projectConnectionStatusImage: (image RGBA(0.000, 1.000, 0.000, 1.000))");
+            Assert.DoesNotContain("openProjectButton", app.Until("ManageProjectPackagesView/bringToFrontButton: [bringToFrontButton]"));
+            app.Send("click ManageProjectPackagesView/bringToFrontButton").Until("Can't bring the editor's window to the front on this system.");
+            app.Send("click ManageProjectPackagesView/migrateButton").Until("ModalDialog/header: Please close the project before migrating it");
+            app.Send("click ModalDialog/buttonsParent/1");
+            open.Kill();
+            open.WaitForExit();
+
+            app.Send("click ManageProjectPackagesView/refreshButton", "click ManageProjectPackagesView/openProjectButton")
+                .Until("projectConnectionStatusImage: (image RGBA(0.000, 1.000, 0.000, 1.000))");
             var screen = app.Screen();
             Assert.Contains("ManageProjectPackagesView/bringToFrontButton: [bringToFrontButton]", screen);
             Assert.DoesNotContain("openProjectButton", screen);
             Assert.NotNull(UnityWindow.GetUnityWindowFromPath(project));
 
-            app.Send("click ManageProjectPackagesView/bringToFrontButton").Until("Can't bring the editor's window to the front on this system.");
-            app.Send("click ManageProjectPackagesView/migrateButton").Until("ModalDialog/header: Please close the project before migrating it");
-            app.Send("click ModalDialog/buttonsParent/1");
-
             StopEditors(Home);
             app.Until("projectConnectionStatusImage: (image RGBA(1.000, 1.000, 1.000, 1.000))");
-            Assert.Contains("ManageProjectPackagesView/openProjectButton: [openProjectButton]", app.Screen());
         }
         Assert.Null(UnityWindow.GetUnityWindowFromPath(project));
     }

@@ -12,7 +12,7 @@ namespace VRC.PackageManagement
         /// <summary>
         /// This run's log file.
         /// </summary>
-        public static string LogPath => VRCLibLogger.Log != null ? VRCLibLogger.LogPath : null;
+        public static string LogPath => VRCLibLogger.LogPath;
 
         public static void LogInfo(string message) => VRCLibLogger.LogInfo(message);
 

@@ -19,6 +19,9 @@ static class Program
         var input = new LineQueue(Console.In);
         Console.SetIn(input);
         Engine.LoadScene(Scene.Build);
+        Engine.Step();
+        // The player's window takes the focus once it is up.
+        Engine.SetFocus(true);
 
         var waitUntil = TimeSpan.Zero;
         var clock = Stopwatch.StartNew();

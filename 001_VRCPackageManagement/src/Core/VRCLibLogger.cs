@@ -16,12 +16,13 @@ namespace VRC.PackageManagement.Core
 
         public static string LogFolder => Path.Combine(Settings.AppFolder, "Logs");
 
-        /// <summary>
-        /// This run's log file, named after the time the log was first used.
-        /// </summary>
-        public static string LogPath { get; private set; }
-
+        static string _logPath;
         static ILogger _log;
+
+        /// <summary>
+        /// This run's log file, named after the time it was first asked for.
+        /// </summary>
+        public static string LogPath => _logPath ?? (_logPath = Path.Combine(LogFolder, $"log-{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fff}.txt"));
 
         public static ILogger Log
         {
@@ -38,7 +39,6 @@ namespace VRC.PackageManagement.Core
         public static void Configure(LoggerConfiguration configuration)
         {
             (_log as IDisposable)?.Dispose();
-            LogPath = LogPath ?? Path.Combine(LogFolder, $"log-{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fff}.txt");
             _log = configuration.WriteTo.File(LogPath, outputTemplate: OutputTemplate, shared: true).CreateLogger();
         }
 
