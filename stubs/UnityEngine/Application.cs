@@ -45,13 +45,10 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1280;
         public static int height { get; private set; } = 800;
-        public static bool fullScreen { get; private set; }
-
         public static void SetResolution(int width, int height, bool fullscreen)
         {
             Screen.width = width;
             Screen.height = height;
-            fullScreen = fullscreen;
         }
     }
 
@@ -88,7 +85,6 @@ namespace UnityEngine
     {
         None = 0,
         Return = 13,
-        Escape = 27,
         KeypadEnter = 271,
     }
 

@@ -55,10 +55,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -80,8 +76,6 @@ namespace UnityEngine
         public Component AddComponent(Type type) => Engine.Attach(this, type, true);
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
 
         /// <summary>
         /// This object first, then its children depth first.
@@ -168,8 +162,6 @@ namespace UnityEngine
                 Engine.EnabledChanged(this);
             }
         }
-
-        public bool isActiveAndEnabled => _enabled && owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -179,7 +171,5 @@ namespace UnityEngine
         [NonSerialized] internal bool onEnableCalled;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 }
