@@ -21,7 +21,6 @@ namespace VRC.PackageManagement.Core
         {
             public int ExitCode;
             public string StdOut;
-            public string StdErr;
         }
 
         /// <summary>
@@ -34,10 +33,14 @@ namespace VRC.PackageManagement.Core
             Action<object, CustomDataReceivedEventArgs> stdErr = null)
         {
             var output = new StringBuilder();
-            var error = new StringBuilder();
             var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
-            process.OutputDataReceived += (sender, e) => Received(sender, e.Data, output, stdOut);
-            process.ErrorDataReceived += (sender, e) => Received(sender, e.Data, error, stdErr);
+            process.OutputDataReceived += (sender, e) =>
+            {
+                if (e.Data == null) return;
+                lock (output) output.AppendLine(e.Data);
+                stdOut?.Invoke(sender, new CustomDataReceivedEventArgs(e.Data));
+            };
+            process.ErrorDataReceived += (sender, e) => { if (e.Data != null) stdErr?.Invoke(sender, new CustomDataReceivedEventArgs(e.Data)); };
 
             try
             {
@@ -61,20 +64,9 @@ namespace VRC.PackageManagement.Core
                     {
                         ExitCode = process.ExitCode,
                         StdOut = output.ToString(),
-                        StdErr = error.ToString(),
                     };
                 }
             });
-        }
-
-        static void Received(object sender, string data, StringBuilder collected, Action<object, CustomDataReceivedEventArgs> callback)
-        {
-            if (data == null) return;
-            lock (collected)
-            {
-                collected.AppendLine(data);
-            }
-            callback?.Invoke(sender, new CustomDataReceivedEventArgs(data));
         }
     }
 }
