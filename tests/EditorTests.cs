@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using VRC.CreatorCompanion.Core;
@@ -57,25 +58,29 @@ public class EditorTests : AppTests
         using (var app = Start())
         {
             app.Until("HeaderView/EditorButton: [EditorButton]");
-            app.Send("type RequirementsView/unityPathField /tmp/NotUnity.exe", "click RequirementsView/unityPathUpdateButton")
+            app.Send("click HeaderView/EditorButton").Screen();
+            Assert.Equal(2, Regex.Matches(app.Output, "^Process (Not )?Elevated", RegexOptions.Multiline).Count);
+            app.Send("type RequirementsView/unityChooseSection/unityPathField /tmp/NotUnity.exe", "click RequirementsView/unityChooseSection/unityPathUpdateButton")
                 .Until("The path /tmp/NotUnity.exe does not point to a valid Unity.exe");
-            app.Send("type RequirementsView/unityPathField " + Editor, "click RequirementsView/unityPathUpdateButton").Until("== WelcomeView");
+            app.Send("type RequirementsView/unityChooseSection/unityPathField " + Editor, "click RequirementsView/unityChooseSection/unityPathUpdateButton").Until("== WelcomeView");
         }
         Assert.Equal(Editor, (string)SettingsOnDisk["pathToUnityExe"]);
 
         Configure(s => { s.pathToUnityExe = null; s.lastUIState = 8; });
         using (var app = Start())
         {
-            app.Send("click RequirementsView/unityPathBrowseButton", Editor).Until("== WelcomeView");
+            app.Send("click RequirementsView/unityChooseSection/unityPathBrowseButton", Editor).Until("== WelcomeView");
         }
 
         Configure(s => { s.pathToUnityExe = null; s.lastUIState = 8; });
         using (var app = Start())
         {
             app.Until("RequirementsView/buttonRefreshUnity");
+            app.Send("click RequirementsView/buttonRefreshUnity", "click RequirementsView/buttonRefreshUnity").Screen();
             WorkingFolderWithEditor();
             Utilities.DirectoryCopy(Path.Combine(Home, "work", "Unity"), Path.Combine(Home, "Unity"), true);
             app.Send("click RequirementsView/buttonRefreshUnity").Until("== WelcomeView");
+            Assert.Single(Regex.Matches(app.Output, "^Set new Unity Path", RegexOptions.Multiline));
         }
         Assert.Equal(EditorPath, (string)SettingsOnDisk["pathToUnityExe"]);
     }
@@ -86,17 +91,17 @@ public class EditorTests : AppTests
         WorkingFolder = Home;
         using (var app = Start())
         {
-            app.Until("RequirementsView/buttonInstallUnity: [buttonInstallUnity]");
-            Assert.Contains("RequirementsView/buttonInstallUnityText: Install Hub and Unity", app.Screen());
+            app.Until("RequirementsView/unityInstallSection/buttonInstallUnity: [buttonInstallUnity]");
+            Assert.Contains("RequirementsView/unityInstallSection/buttonInstallUnityText: Install Hub and Unity", app.Screen());
         }
 
         Configure(s => s.pathToUnityHub = Hub);
         using (var app = Start())
         {
-            app.Until("RequirementsView/buttonInstallUnityText: Install Best Unity Editor");
-            app.Send("click RequirementsView/buttonInstallUnity").Until("Could not install Unity Hub.");
+            app.Until("RequirementsView/unityInstallSection/buttonInstallUnityText: Install Best Unity Editor");
+            app.Send("click RequirementsView/unityInstallSection/buttonInstallUnity").Until("Could not install Unity Hub.");
             Assert.Contains("Can only get Hub version on Windows and Mac so far...", app.Output);
-            app.Send("click RequirementsView/buttonInstallUnity").Until("Could not install Unity Hub.");
+            app.Send("click RequirementsView/unityInstallSection/buttonInstallUnity").Until("Could not install Unity Hub.");
         }
     }
 
@@ -115,6 +120,12 @@ public class EditorTests : AppTests
             app.Send("click ModalDialog/buttonsParent/1");
             open.Kill();
             open.WaitForExit();
+            // Another project's editor connecting leaves this project's status as it is.
+            using (var other = Process.Start(new ProcessStartInfo(Editor, "-projectPath " + Path.Combine(Home, "Other")) { UseShellExecute = false }))
+            {
+                Assert.DoesNotContain("RGBA(0.000, 1.000", app.Send("wait 2000").Screen());
+                other.Kill();
+            }
 
             app.Send("click ManageProjectPackagesView/refreshButton", "click ManageProjectPackagesView/openProjectButton")
                 .Until("projectConnectionStatusImage: (image RGBA(0.000, 1.000, 0.000, 1.000))");
@@ -180,6 +191,12 @@ public class EditorTests : AppTests
             var batch = await UnityEditorControl.MakeUnityAsyncProcess("-projectPath " + project, null, (s, e) => lines.Add(e.Data));
             Assert.Equal(0, batch.ExitCode);
             Assert.Contains("Batch mode, project: " + project, lines);
+            var newer = Path.Combine(work, "Unity", "Hub", "Editor", "2022.3.6f1");
+            Utilities.DirectoryCopy(Path.Combine(work, "Unity", "Hub", "Editor", "2019.4.31f1"), newer, true);
+            Process.Start("chmod", "+x " + Path.Combine(newer, "Editor", "Unity.exe")).WaitForExit();
+            lines.Clear();
+            await UnityEditorControl.MakeUnityAsyncProcess("-projectPath " + project, Path.Combine(newer, "Editor", "Unity.exe"), (s, e) => lines.Add(e.Data));
+            Assert.Contains("Editor stand-in 2022.3.6f1", lines);
 
             var errors = new List<string>();
             Assert.True(await UnityInstaller.InstallBestUnityForWeldaRia(null, (s, e) => errors.Add(e.Data)));

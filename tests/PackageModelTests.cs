@@ -1,11 +1,14 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VRC.PackageManagement.Core;
 using VRC.PackageManagement.Core.Types;
+using VRC.PackageManagement.Core.Types.Packages;
 using Xunit;
 using SDK = VRC.PackageManagement.Core.Types.UnityProject.ProjectSDKType;
 
@@ -46,6 +49,10 @@ public class PackageModelInstallTests : PackageModelHome
     {
         var project = MakeProject("P", "Packages/manifest.json");
         var worlds = Repos.Official.GetAllWithVersions()["com.weldaria.worlds"].Versions["3.1.0"];
+        var needsMissing = VRCPackageManifest.FromJson(JsonConvert.SerializeObject(worlds));
+        needsMissing.vpmDependencies["com.weldaria.missing"] = "^1.0.0";
+        Assert.Throws<InvalidOperationException>(() => project.AddVPMPackage(needsMissing));
+        Assert.False(project.VPMProvider.HasPackage("com.weldaria.worlds"));
 
         project.AddVPMPackage(worlds);
 
@@ -64,10 +71,12 @@ public class PackageModelInstallTests : PackageModelHome
         var project = MakeProject("P", "Packages/manifest.json");
         var versions = Repos.Official.GetAllWithVersions()["com.weldaria.worlds"].Versions;
         project.AddVPMPackage(versions["3.0.0"]);
+        project.AddVPMPackage(Repos.Official.GetAllWithVersions()["com.weldaria.base"].Versions["3.0.0"]);
 
         project.UpdateVPMPackage(versions["3.1.0"]);
 
         Assert.Equal("3.1.0", project.VPMProvider.GetPackage("com.weldaria.worlds").Version);
+        Assert.Equal("3.1.0", project.VPMProvider.GetPackage("com.weldaria.base").Version);
         Assert.Equal("3.1.0", (string)Json(project, "Packages/vpm-manifest.json")["dependencies"]["com.weldaria.worlds"]["version"]);
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 /// </summary>
 public class PackagesScreenTests : AppTests
 {
-    const string Rows = "ManageProjectPackagesView/packageListContainer/";
+    const string Rows = "ManageProjectPackagesView/vrcPackagesSection/packageListContainer/";
 
     static string InstalledVersion(string project, string id) =>
         (string)JObject.Parse(File.ReadAllText(Path.Combine(project, "Packages", id, "package.json")))["version"];
@@ -70,10 +70,12 @@ public class PackagesScreenTests : AppTests
     [Fact]
     public void LegacyProjectsMigrateOnACopyOrInPlace()
     {
-        var copied = MakeProject("Legacy", ("Assets/VRCSDK/SDK.cs", ""), ("Assets/Udon/Udon.cs", ""), ("Packages/manifest.json", "{}"));
+        var copied = MakeProject("Legacy", ("Assets/VRCSDK/SDK.cs", ""), ("Assets/Udon/Udon.cs", ""));
         OpenAtStart(copied);
         using (var app = Start())
         {
+            app.Until("ManageProjectPackagesView/migrateButton");
+            Assert.DoesNotContain("packageListContainer", app.Screen());
             app.Send("click ManageProjectPackagesView/migrateButton").Until("ModalDialog/buttonsParent/0: [Migrate a copy]");
             var progress = app.Send("click ModalDialog/buttonsParent/0").Until("ManageProjectPackagesView/projectNameLabel: Legacy-Migrated");
             Assert.Contains("Deleted Assets/Udon", progress);

@@ -70,5 +70,20 @@ public class SettingsAndUpdateTests : AppTests
             app.Send("wait 1500");
             Assert.DoesNotContain("UpdateButton", app.Screen());
         }
+
+        // The version to check can be overridden by a file beside the player's data folder.
+        var versionOverride = Path.Combine(BuildFolder, "version-override.txt");
+        File.WriteAllText(versionOverride, "1.0.0");
+        try
+        {
+            using (var app = Start())
+            {
+                Assert.Contains("HeaderView/UpdateButton: [UpdateButton]", app.Send("wait 1500").Screen());
+            }
+        }
+        finally
+        {
+            File.Delete(versionOverride);
+        }
     }
 }

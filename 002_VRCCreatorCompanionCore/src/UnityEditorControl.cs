@@ -51,7 +51,7 @@ public class UnityEditorControl
     public static async Task<ProcessAsyncHelper.Result> MakeUnityAsyncProcess(string args, string pathToUnityExe, Action<object, CustomDataReceivedEventArgs> logCallback = null) {
         
         var settings = Settings.Load();
-        string unityEditorPath = settings.pathToUnityExe;
+        string unityEditorPath = string.IsNullOrWhiteSpace(pathToUnityExe) ? settings.pathToUnityExe : pathToUnityExe;
         if (!CheckUnityProcessPath(unityEditorPath)) {
             VRCLibLogger.Log.Error($"Cannot find Unity Editor at path {unityEditorPath}, so cannot open the project.");
             return null;

@@ -14,7 +14,8 @@ using VRC.PackageManagement.UI;
 /// What the app's scene holds: a StateManager; each view it names on an object of its own with a Canvas, under
 /// one main UI object whose CanvasGroup the curtain blocks; the modal and the curtain, inactive at load; and the
 /// UpdateDelegator. Every engine-object field of a component is filled with a child of that type named after the
-/// field, and each prefab field with a prefab of the row that its caller instantiates.
+/// field (inside its section, where it has one), and each prefab field with a prefab of the row that its caller
+/// instantiates.
 /// </summary>
 public static class Scene
 {
@@ -24,6 +25,21 @@ public static class Scene
         { "projectItemPrefab", typeof(ExistingProjectItem) },
         { "_localPackageItemPrefab", typeof(LocalPackageFolderItem) },
         { "NotificationPrefab", typeof(Notification) },
+    };
+
+    /// <summary>
+    /// The fields that sit inside a section of their view, which the view shows and hides; a view's modal texts
+    /// sit inside its modal window.
+    /// </summary>
+    static readonly Dictionary<string, string> Sections = new Dictionary<string, string>
+    {
+        { "packageListContainer", "vrcPackagesSection" },
+        { "unityPathField", "unityChooseSection" },
+        { "unityPathUpdateButton", "unityChooseSection" },
+        { "unityPathBrowseButton", "unityChooseSection" },
+        { "unityPathDropdown", "unityChooseSection" },
+        { "buttonInstallUnity", "unityInstallSection" },
+        { "buttonInstallUnityText", "unityInstallSection" },
     };
 
     static Transform _prefabs;
@@ -67,13 +83,14 @@ public static class Scene
             var fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                 .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized)
                 .Where(f => f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType));
-            foreach (var field in fields.Where(f => (UnityEngine.Object)f.GetValue(component) == null))
+            // Sections are made before the fields inside them.
+            foreach (var field in fields.OrderBy(f => !Sections.ContainsValue(f.Name)).Where(f => (UnityEngine.Object)f.GetValue(component) == null))
             {
-                // A view's modal texts sit inside its modal window.
-                var modalWindow = field.Name.StartsWith("modal") ? type.GetField("modalWindow")?.GetValue(component) as GameObject : null;
+                var section = type.GetField(field.Name.StartsWith("modal") ? "modalWindow" : Sections.TryGetValue(field.Name, out var name) ? name : "")
+                    ?.GetValue(component) as GameObject;
                 var made = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
                     ? Make(PrefabContainer(), field.Name, PrefabRows.TryGetValue(field.Name, out var row) ? row : typeof(Button))
-                    : Make((modalWindow ?? component.gameObject).transform, field.Name, field.FieldType);
+                    : Make((section ?? component.gameObject).transform, field.Name, field.FieldType);
                 field.SetValue(component, field.FieldType == typeof(GameObject) ? made.gameObject : (object)made);
             }
         }

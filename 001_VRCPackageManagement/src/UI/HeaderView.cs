@@ -80,10 +80,9 @@ namespace VRC.PackageManagement.UI
         public void ShowEditor(bool value)
         {
             EditorButton.gameObject.SetActive(value);
+            EditorButton.onClick.RemoveAllListeners();
             if (value)
             {
-                // Unlike ShowUpdate, this does not clear first, so calling ShowEditor(true) twice
-                // fires OnEditorClicked twice per click.
                 EditorButton.onClick.AddListener(() =>
                 {
                     OnEditorClicked?.Invoke();

@@ -263,7 +263,7 @@ namespace VRC.PackageManagement.UI
 
         private void HandleProjectConnected(ProjectConnectedResult result)
         {
-            if (_view != null)
+            if (_view != null && result.projectName == _project?.Name)
             {
                 _view.SetProjectConnectionStatus(result.isConnected);
             }

@@ -41,6 +41,7 @@ namespace VRC.PackageManagement.UI
                 {
                     // Subscribed only when no editor was found; the handler unsubscribes itself
                     // once a path arrives.
+                    _view.OnPathUpdated -= OnUnityExePathUpdated;
                     _view.OnPathUpdated += OnUnityExePathUpdated;
                     if (UnityEditorList.GetAll().Where(path => UnityEditorList.PathIsValidUnityVersion(path)).Count() == 0)
                     {

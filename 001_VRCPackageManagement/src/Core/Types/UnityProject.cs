@@ -151,19 +151,28 @@ namespace VRC.PackageManagement.Core.Types
 
         /// <summary>
         /// Installs the package into Packages/id, replacing any installed version, then those of its dependencies
-        /// that the project lacks, each at the newest release that a repository has in the needed range.
+        /// that the project lacks or has outside the needed range, each at the newest release that a repository
+        /// has in that range. All of them are looked up first, so a dependency that no repository has changes nothing.
         /// </summary>
         public void AddVPMPackage(IVRCPackage package)
         {
-            var manifest = (VRCPackageManifest)package;
-            Install(manifest);
-            foreach (var dependency in manifest.vpmDependencies)
+            var installed = VPMProvider;
+            var packages = new List<VRCPackageManifest>();
+            void Add(VRCPackageManifest manifest)
             {
-                if (VPMProvider.HasPackage(dependency.Key)) continue;
-                var newest = Newest(Repos.GetAll, dependency.Key, dependency.Value)
-                    ?? throw new InvalidOperationException($"No repository has {dependency.Key} {dependency.Value}, which {manifest.Id} needs");
-                AddVPMPackage(newest);
+                packages.Add(manifest);
+                foreach (var dependency in manifest.vpmDependencies)
+                {
+                    var range = SemanticVersioning.Range.Parse(dependency.Value);
+                    var current = installed.GetPackage(dependency.Key);
+                    if (packages.Any(p => p.Id == dependency.Key) || current != null
+                        && SemanticVersioning.Version.TryParse(current.Version, out var version) && range.IsSatisfied(version)) continue;
+                    Add(Newest(Repos.GetAll, dependency.Key, dependency.Value)
+                        ?? throw new InvalidOperationException($"No repository has {dependency.Key} {dependency.Value}, which {manifest.Id} needs"));
+                }
             }
+            Add((VRCPackageManifest)package);
+            packages.ForEach(Install);
         }
 
         public void UpdateVPMPackage(IVRCPackage package) => AddVPMPackage(package);

@@ -41,9 +41,6 @@ namespace VRC.PackageManagement.FSM.Controllers.Persistent {
             // SharedData. The editor button shows only when no valid editor is found.
             OnEditorAvailable(UnityEditorList.FoundValidUnityEditor());
             data.OnUnityEditorAvailable += OnEditorAvailable;
-            // The timer's first pass also checks at once. Startup therefore runs two checks: this
-            // one with Application.version, then one with any override value.
-            CheckForUpdates();
             _view.StartCoroutine(CheckForUpdatesTimer());
         }
 
