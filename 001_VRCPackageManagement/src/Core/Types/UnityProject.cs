@@ -163,10 +163,7 @@ namespace VRC.PackageManagement.Core.Types
                 packages.Add(manifest);
                 foreach (var dependency in manifest.vpmDependencies)
                 {
-                    var range = SemanticVersioning.Range.Parse(dependency.Value);
-                    var current = installed.GetPackage(dependency.Key);
-                    if (packages.Any(p => p.Id == dependency.Key) || current != null
-                        && SemanticVersioning.Version.TryParse(current.Version, out var version) && range.IsSatisfied(version)) continue;
+                    if (packages.Any(p => p.Id == dependency.Key) || Newest(new[] { installed }, dependency.Key, dependency.Value) != null) continue;
                     Add(Newest(Repos.GetAll, dependency.Key, dependency.Value)
                         ?? throw new InvalidOperationException($"No repository has {dependency.Key} {dependency.Value}, which {manifest.Id} needs"));
                 }
