@@ -10,6 +10,16 @@ public class PackagesScreenTests : AppTests
 {
     const string Rows = "ManageProjectPackagesView/vrcPackagesSection/packageListContainer/";
 
+    /// <summary>
+    /// The official listing, copied where its package zips can't be found, so every install from it fails.
+    /// </summary>
+    string ListingWithoutZips()
+    {
+        var copy = Path.Combine(Home, "official.json");
+        File.Copy(Path.Combine(RepoRoot, "stubs", "repos", "official.json"), copy, true);
+        return FileUrl(copy);
+    }
+
     static string InstalledVersion(string project, string id) =>
         (string)JObject.Parse(File.ReadAllText(Path.Combine(project, "Packages", id, "package.json")))["version"];
 
@@ -49,6 +59,20 @@ public class PackagesScreenTests : AppTests
         using (var app = Start())
         {
             app.Until(Rows + "0/versionDropdown: *3.2.0-beta.1 | 3.1.0 | 3.0.0");
+        }
+
+        Configure(s => s.officialRepoUrl = ListingWithoutZips());
+        using (var app = Start())
+        {
+            app.Send($"pick {Rows}1/versionDropdown 0").Until($"{Rows}1/updateButton: [Update]");
+            app.Send($"click {Rows}1/updateButton").Until("Could not Update com.weldaria.worlds");
+            Assert.DoesNotContain("Curtain", app.Send("wait 300").Screen());
+        }
+
+        Configure(s => s.selectedProviders = 1u << 5);
+        using (var app = Start())
+        {
+            app.Until("ManageProjectPackagesView/projectTypeLabel: Udon World");
         }
     }
 
@@ -91,6 +115,16 @@ public class PackagesScreenTests : AppTests
             app.Until("ManageProjectPackagesView/projectTypeLabel: Avatar Project");
         }
         Assert.False(Directory.Exists(Path.Combine(inPlace, "Assets", "VRCSDK")));
+
+        var failed = MakeProject("Failed", ("Assets/VRCSDK/SDK.cs", ""), ("Packages/manifest.json", "{}"));
+        OpenAtStart(failed);
+        Configure(s => s.officialRepoUrl = ListingWithoutZips());
+        using (var app = Start())
+        {
+            app.Send("click ManageProjectPackagesView/migrateButton", "wait 600", "click ModalDialog/buttonsParent/1").Until("ModalDialog/header: Migration Finished With Errors");
+            app.Send("click ModalDialog/buttonsParent/1", "wait 600").Screen();
+        }
+        Assert.True(Directory.Exists(Path.Combine(failed, "Assets")));
     }
 
     [Fact]

@@ -1,10 +1,14 @@
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using VRC.PackageManagement.FSM.Controllers.Persistent;
+using VRC.PackageManagement.UI;
 using Xunit;
 
 /// <summary>
-/// The widgets in RadialFill.cs and UnitySideWindow.cs on the engine's frames, made as the scene would hold them.
+/// The widgets in RadialFill.cs and UnitySideWindow.cs, and the modal dialog, on the engine's frames, made as the scene
+/// would hold them.
 /// </summary>
 public class WidgetTests : TestHome
 {
@@ -61,6 +65,25 @@ public class WidgetTests : TestHome
         field.GetComponent<TMP_InputField>().text = "name";
         Frames(1, 0.1f);
         Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName("active"));
+    }
+
+    static string[] Labels(ModalDialog dialog) => Enumerable.Range(0, dialog.buttonsParent.childCount)
+        .Select(i => dialog.buttonsParent.GetChild(i).GetComponentInChildren<Text>().text).ToArray();
+
+    [Fact]
+    public void ModalDialogShowsOnlyItsLatestButtons()
+    {
+        Curtain.Initialize(Make<CurtainView>());
+        var dialog = Make<ModalDialog>();
+        dialog.SetLabels("First", new[] { "A", "B" });
+        dialog.SetLabels("Second", new[] { "Yes", "No" });
+        Frames(1, 0.1f);
+        Assert.Equal(new[] { "Yes", "No" }, Labels(dialog));
+
+        dialog.OnButtonClicked += i => dialog.SetLabels("Next", new[] { "Ok" });
+        Assert.Null(Engine.Click(dialog.buttonsParent.GetChild(0).gameObject));
+        Frames(1, 0.1f);
+        Assert.Equal(new[] { "Ok" }, Labels(dialog));
     }
 
     [Fact]

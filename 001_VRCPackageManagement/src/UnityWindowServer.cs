@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Serilog;
 using UnityEngine;
@@ -33,10 +34,10 @@ namespace VRC.PackageManagement
         }
 
         /// <summary>
-        /// Keyed by project name, so Add throws if a second client reports a name that is already
-        /// mapped.
+        /// Keyed by project name; a second client that reports a name already mapped takes its
+        /// place. Shared with the server's threads, so it is a concurrent map.
         /// </summary>
-        Dictionary<string, string> _unityProjectClients = new Dictionary<string, string>(); // <projectName, ipPort>
+        ConcurrentDictionary<string, string> _unityProjectClients = new ConcurrentDictionary<string, string>(); // <projectName, ipPort>
         readonly bool _DebugMessages = false;
 
         // Server configuration
@@ -114,7 +115,7 @@ namespace VRC.PackageManagement
                 string projectName = Encoding.UTF8.GetString(res.Data);
                 if (projectName.Length > 0)
                 {
-                    _unityProjectClients.Add(projectName, args.IpPort);
+                    _unityProjectClients[projectName] = args.IpPort;
                     OnProjectConnected?.Invoke(new ProjectConnectedResult(true, projectName));
                     Logger(Severity.Info, "Found project " + projectName + " at " + args.IpPort);
                 }
@@ -136,7 +137,7 @@ namespace VRC.PackageManagement
             var unityProject = _unityProjectClients.FindFirstKeyByValue(args.IpPort);
             if (unityProject != null)
             {
-                _unityProjectClients.Remove(unityProject);
+                _unityProjectClients.TryRemove(unityProject, out _);
                 OnProjectConnected?.Invoke(new ProjectConnectedResult(false, unityProject));
             }
             Logger(Severity.Info, "Client with project " + unityProject + " disconnected: " + args.IpPort + ": " + args.Reason.ToString());

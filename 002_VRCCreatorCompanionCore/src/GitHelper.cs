@@ -112,7 +112,7 @@ public class GitHelper
                 }
             );
         } catch (Exception) {
-            return new Task<ProcessAsyncHelper.Result>(() => new ProcessAsyncHelper.Result {ExitCode = 1});
+            return Task.FromResult(new ProcessAsyncHelper.Result {ExitCode = 1});
         }
     }
 
@@ -148,7 +148,7 @@ public class GitHelper
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        Process process = new Process { StartInfo = processStartInfo, EnableRaisingEvents = true };
+        using Process process = new Process { StartInfo = processStartInfo, EnableRaisingEvents = true };
         string version = "";
         process.OutputDataReceived += (sender, eventArgs) => {
             if (!string.IsNullOrWhiteSpace(version)) return; // already found it, skip the rest.
@@ -206,7 +206,7 @@ public class GitHelper
             return null;    // !
         }
             
-        string path = source.LocalPath.Replace(".git", "");
+        string path = source.LocalPath.EndsWith(".git") ? source.LocalPath.Remove(source.LocalPath.Length - 4) : source.LocalPath;
         string rootpath = source.Query.Replace("?path=", "");
         if (rootpath.StartsWith( "/")) {
             rootpath = rootpath.Substring(1);

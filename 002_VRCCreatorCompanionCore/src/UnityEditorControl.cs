@@ -14,7 +14,7 @@ public class UnityEditorControl
         if (!VRC.PackageManagement.Core.Utilities.FolderIsUnityProject(path)) {
             return false;
         }
-        Process process = MakeNewUnityProcess();
+        using Process process = MakeNewUnityProcess();
         if (process == null) return false;
         process.StartInfo.Arguments = $"-projectPath \"{path}\"";
         process.Start();

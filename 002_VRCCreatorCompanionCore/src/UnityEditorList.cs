@@ -226,7 +226,7 @@ public class UnityEditorList
         
         if (validEditors.Count == 0) return false;
         settings.unityEditors = validEditors.OrderByDescending(e => e).ToList();
-        settings.pathToUnityExe = validEditors.First();
+        settings.pathToUnityExe = settings.unityEditors.First();
         settings.Save();
         return true;
     }

@@ -59,6 +59,8 @@ namespace VRC.CreatorCompanion.Core
         public static async Task<bool> UpdateAvailable(string local = null, string remote = null)
         {
             local = local ?? GetInstalledVersion();
+            // With no installed version there is nothing to compare, so no update is offered.
+            if (local == null) return false;
             remote = remote ?? await GetAvailableVersion();
             
             var localVer = SemanticVersioning.Version.Parse(local);

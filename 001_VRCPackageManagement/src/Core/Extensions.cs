@@ -7,7 +7,7 @@ namespace VRC.PackageManagement.Core
         /// <summary>
         /// The first key whose value equals the given one, or the key type's default when none does.
         /// </summary>
-        public static TKey FindFirstKeyByValue<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TValue value)
+        public static TKey FindFirstKeyByValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TValue value)
         {
             foreach (var pair in dictionary)
             {

@@ -268,7 +268,14 @@ namespace VRC.PackageManagement.FSM
                     string assetJson = null;
                     if (RemoteFileExists("https://config.example/api/1/config"))
                     {
-                        assetJson = client.DownloadString("https://config.example/api/1/config");
+                        try
+                        {
+                            assetJson = client.DownloadString("https://config.example/api/1/config");
+                        }
+                        catch (WebException)
+                        {
+                            // Left empty, so the warning below is logged and the default kept.
+                        }
                     }
                     
                     if (string.IsNullOrWhiteSpace(assetJson))

@@ -195,11 +195,11 @@ namespace VRC.PackageManagement.UI
             _view.ShowMigrationModal(true);
             
             var sdkType = _project.GetSDKType();
-            // Checked after the progress modal is shown, so on this early return the modal stays
-            // open.
+            // Checked after the progress modal is shown, so this early return closes it again.
             if (!UnityProject.ProjectTypeCanBeMigrated(sdkType))
             {
                 VRCLibLogger.LogError($"Could not migrate {_project.Name} because it is a {sdkType}, which cannot be automatically migrated.");
+                _view.ShowMigrationModal(false);
                 return;
             }
 
@@ -233,10 +233,10 @@ namespace VRC.PackageManagement.UI
                 settings.SaveLastSelectedProject(newProject.Path);
                 TransitionTo(StateManager.State.ManageProjectPackages);
             }
-            else
+            else if (newProject != null)
             {
-                // Index 0 opens the result in the editor; any other value deletes the migrated
-                // folder recursively.
+                // Index 0 opens the result in the editor; any other value deletes a migrated copy
+                // recursively, and never the original project migrated in place.
                 var result2 = await Modal.Show("Migration Finished With Errors. What do you want to do with the new Migrated project?",
                     new[] {"Open it to Investigate", "Delete the new project"});
 
@@ -248,7 +248,7 @@ namespace VRC.PackageManagement.UI
                 else
                 {
                     Analytics.FinishTransaction(transaction, Analytics.TransactionStatus.Cancelled);
-                    System.IO.Directory.Delete(newProject.Path, true);
+                    if (!inPlace) System.IO.Directory.Delete(newProject.Path, true);
                 }
 
             }
@@ -396,7 +396,7 @@ namespace VRC.PackageManagement.UI
             if (value.countBits() == 1)
             {
                 int flagIndex = (int)value.IndexOfBit();
-                returns.Add(_providersList[flagIndex]);
+                if (flagIndex < _providersList.Count) returns.Add(_providersList[flagIndex]);
             }
             else
             {
@@ -690,7 +690,14 @@ namespace VRC.PackageManagement.UI
             Curtain.SetMessage("Updating " + package.Id + " to " + package.Version);
             Curtain.Show(true);
             await Task.Delay(500);
-            await Task.Run(() => _project.UpdateVPMPackage(package));
+            // A failure is only logged, and the curtain is still hidden and the list refreshed.
+            await Task.Run(() => _project.UpdateVPMPackage(package)).ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                {
+                    VRCLibLogger.LogError("Could not Update " + package.Id + " because " + t.Exception?.InnerException?.Message);
+                }
+            });
             Curtain.Show(false);
             RefreshPackageItems();
         }

@@ -19,7 +19,7 @@ namespace VRC.PackageManagement.UI
         [Header("Cancel button color")]
         public ColorBlock cancelButtonColor;
 
-        private Button[] _buttons;
+        private Button[] _buttons = Array.Empty<Button>();
 
         public event Action<int> OnButtonClicked;
         
@@ -40,8 +40,8 @@ namespace VRC.PackageManagement.UI
         {
             header.text = headerLabel;
             
-            // New buttons are created without removing earlier ones, which are only cleared when
-            // one of them is clicked.
+            // Earlier buttons are removed before the new ones are created.
+            ClearButtons();
             _buttons = new Button[buttonLabels.Length];
             
             // Create buttons
@@ -55,12 +55,11 @@ namespace VRC.PackageManagement.UI
                 var buttonValue = i;
                 _buttons[i].onClick.AddListener(() =>
                 {
-                    // The dialog hides before listeners run and clears its buttons afterwards, so
-                    // the handler sees the click first.
+                    // The dialog hides and clears its buttons before listeners run, so a handler
+                    // can open a follow-up dialog.
                     Show(false);
-                    OnButtonClicked?.Invoke(buttonValue);
-                    
                     ClearButtons();
+                    OnButtonClicked?.Invoke(buttonValue);
                 });
 
                 // A single button always uses the normal color; with two or more, the last one

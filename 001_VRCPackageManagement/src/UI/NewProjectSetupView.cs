@@ -43,8 +43,7 @@ namespace VRC.PackageManagement.UI
         {
             chooseFolderButton.onClick.AddListener(ShowProjectFolderPicker);
             projectNameField.onValidateInput += OnValidateInput;
-            // The folder field only triggers a refresh; the path itself is always built from
-            // _settings.defaultProjectPath, which only the folder picker changes.
+            // The path is built from the folder field, which the folder picker also fills.
             projectFolderField.onEndEdit.AddListener(value =>
             {
                 RefreshFullProjectPath();
@@ -94,12 +93,13 @@ namespace VRC.PackageManagement.UI
         {
             if (string.IsNullOrWhiteSpace(projectNameField.text))
             {
-                // Nothing entered, return and don't mess with the button(since we don't know which state has been triggered yet.)
+                // Nothing entered, so there is no path to build there.
+                makeProjectButton.interactable = false;
                 return;
             }
 
             // For example, "C:/Projects" and "My Avatar" give "C:/Projects/My Avatar".
-            _newProjectPath = Path.Combine(_settings.defaultProjectPath, projectNameField.text);
+            _newProjectPath = Path.Combine(projectFolderField.text, projectNameField.text);
             // An existing folder of that name disables creation, so an existing project is never
             // built over.
             if (Directory.Exists(_newProjectPath))

@@ -142,6 +142,8 @@ namespace VRC.PackageManagement.UI
                 itemBg.color = _bgDefaultColor;
                 indicator.color = _indicatorNegative;
                 addButton.gameObject.SetActive(true);
+                _packageInProject = null;
+                RefreshProjectVersion();
             }
 
             List<Dropdown.OptionData> options = new List<Dropdown.OptionData>();

@@ -311,6 +311,7 @@ namespace VRC.PackageManagement.UI
             _view.OnRefreshPressed -= UpdateRequirementsStatus;
             _view.OnInstallUnityPressed -= InstallUnityHubAndUnity;
             _view.OnRestartAsAdminPressed -= RestartAsAdmin;
+            _view.OnPathUpdated -= OnUnityExePathUpdated;
             base.OnExit();
         }
 
