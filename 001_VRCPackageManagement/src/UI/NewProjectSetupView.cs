@@ -114,8 +114,8 @@ namespace VRC.PackageManagement.UI
         }
 
         /// <summary>
-        /// Must run before the user can act, because the picker and path refresh both read
-        /// _settings.
+        /// Must run before the user can act, because the picker reads _settings and the path
+        /// refresh reads the folder field filled here.
         /// </summary>
         public void Initialize(Settings settings, string templatePath)
         {
