@@ -165,7 +165,7 @@ public class PackageModelProjectTests : PackageModelHome
     {
         string newPath = Path.Combine(Home, "New");
 
-        Assert.True(await Templates.CreateProjectFromTemplate(newPath, Path.Combine(RepoRoot, "001_VRCPackageManagement/Templates/World")));
+        Assert.True(await Templates.CreateProjectFromTemplate(newPath, Path.Combine(RepoRoot, "VRC.PackageManagement/Templates/World")));
 
         Assert.Equal(SDK.SDK3World, new UnityProject(newPath).GetSDKType());
     }
