@@ -443,11 +443,7 @@ public class NotificationManager : MonoBehaviour
     
     public string Title;
     public string Description;
-    /// <summary>
-    /// This is the empty local attribute below, not Unity's SerializeField. The field is serialized
-    /// because it is public.
-    /// </summary>
-    [SerialisedField]
+    [SerializeField]
     public Sprite Icon; 
 
     Notification Notification;
@@ -472,8 +468,4 @@ public class NotificationManager : MonoBehaviour
         // Removed after 5 seconds regardless of animation state.
         Destroy(Spawn, 5f);
     }
-}
-
-internal class SerialisedFieldAttribute : Attribute
-{
 }
