@@ -38,8 +38,8 @@ namespace VRC.PackageManagement.Core
         public string pathToUnityHub;
         public List<string> unityEditors = new List<string>();
         public List<string> userProjects = new List<string>();
-        // The first start opens the Requirements screen (StateManager.State.Requirements).
-        public int lastUIState = 8;
+        // The first start opens the Requirements screen.
+        public int lastUIState = (int) FSM.StateManager.State.Requirements;
         public string lastSelectedProject;
         public string defaultProjectPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         public string projectBackupPath = Path.Combine(AppFolder, "ProjectBackups");
