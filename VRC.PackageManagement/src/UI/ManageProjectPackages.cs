@@ -237,10 +237,10 @@ namespace VRC.PackageManagement.UI
             {
                 // Index 0 opens the result in the editor; any other value deletes a migrated copy
                 // recursively, and never the original project migrated in place.
-                var result2 = await Modal.Show("Migration Finished With Errors. What do you want to do with the new Migrated project?",
+                var projectChoice = await Modal.Show("Migration Finished With Errors. What do you want to do with the new Migrated project?",
                     new[] {"Open it to Investigate", "Delete the new project"});
 
-                if (result2 == 0)
+                if (projectChoice == 0)
                 {
                     Analytics.FinishTransaction(transaction, Analytics.TransactionStatus.Unknown);
                     UnityEditorControl.OpenProject(newProject.Path);
@@ -360,9 +360,9 @@ namespace VRC.PackageManagement.UI
                 if (!string.IsNullOrWhiteSpace(officialRepoContents))
                     Sentry.SentrySdk.CaptureMessage($"Official Repo: {officialRepoContents}", Sentry.SentryLevel.Error);
 
-                string curratedRepoContents = Repos.GetCuratedRepoContents();
-                if (!string.IsNullOrWhiteSpace(curratedRepoContents))
-                    Sentry.SentrySdk.CaptureMessage($"Curated Repo: {curratedRepoContents}", Sentry.SentryLevel.Error);
+                string curatedRepoContents = Repos.GetCuratedRepoContents();
+                if (!string.IsNullOrWhiteSpace(curatedRepoContents))
+                    Sentry.SentrySdk.CaptureMessage($"Curated Repo: {curatedRepoContents}", Sentry.SentryLevel.Error);
             }
         }
 
@@ -395,7 +395,7 @@ namespace VRC.PackageManagement.UI
             // With exactly one bit set the provider is taken directly from the bit's index.
             if (value.countBits() == 1)
             {
-                int flagIndex = (int)value.IndexOfBit();
+                int flagIndex = value.IndexOfBit();
                 if (flagIndex < _providersList.Count) returns.Add(_providersList[flagIndex]);
             }
             else
