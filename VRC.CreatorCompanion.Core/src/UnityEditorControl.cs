@@ -61,14 +61,11 @@ public class UnityEditorControl
         
         args = $"{args} {flags}";
         
-        var result = ProcessAsyncHelper.RunAsync(new ProcessStartInfo {
+        return await ProcessAsyncHelper.RunAsync(new ProcessStartInfo {
                 FileName = unityEditorPath,
                 Arguments = args,
                 RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             }, logCallback);
-
-        await result;
-        return result.Result;
     }
     
    

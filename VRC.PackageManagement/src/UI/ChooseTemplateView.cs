@@ -87,13 +87,12 @@ namespace VRC.PackageManagement.UI
         {
             foreach (Transform child in userTemplateContainer.transform)
             {
-                Component c = child.transform;
-                Button btn = c.GetComponent<Button>();
+                Button btn = child.GetComponent<Button>();
                 if (btn != null)
                 {
                     btn.onClick.RemoveAllListeners();
                 }
-                Destroy(c.gameObject);
+                Destroy(child.gameObject);
             }
         }
         

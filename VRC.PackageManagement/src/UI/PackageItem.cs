@@ -224,8 +224,7 @@ namespace VRC.PackageManagement.UI
 
         private void OnUpdateClicked()
         {
-            string v = _selectedVersion;
-            if (_versions.TryGetValue(v, out var version))
+            if (_versions.TryGetValue(_selectedVersion, out var version))
             {
                 OnClickUpdate?.Invoke(version);
                 Refresh(true);

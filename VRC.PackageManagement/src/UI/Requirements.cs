@@ -103,13 +103,10 @@ namespace VRC.PackageManagement.UI
             if (installedHubVersion != null && hubMajorVersion < 3)
             {
                 // Here be UI dragons
-                string[] d = new[] { "Yes", "No, I did it myself" };
-                string q =
-                    "We need to upgrade your Unity Hub version. Can we uninstall the old one for you?";
-
-                int r = await Modal.Show(q, d);
+                int result = await Modal.Show("We need to upgrade your Unity Hub version. Can we uninstall the old one for you?",
+                    new[] { "Yes", "No, I did it myself" });
                 
-                if (r == 0)
+                if (result == 0)
                 {
                     // yes, uninstall with our best effort
                     LogToAppAndModal("Uninstalling old Unity Hub");
@@ -278,7 +275,7 @@ namespace VRC.PackageManagement.UI
             _view.OnRestartAsAdminPressed += RestartAsAdmin;
             
             // The restart-as-admin button appears only when not already elevated.
-            if (global::UACHelper.IsProcessElevated)
+            if (UACHelper.IsProcessElevated)
             {
                 VRCLibLogger.LogInfo("Process Elevated");
                 _view.ShowRestartAsAdmin(false);
@@ -297,7 +294,7 @@ namespace VRC.PackageManagement.UI
             VRCLibLogger.LogInfo("Now restarting as Admin");
             // Resolved against the current working directory, so the restart fails if that is not
             // the app's folder.
-            string exePath = System.IO.Path.Combine(System.IO.Path.GetFullPath("."), "CreatorCompanion.exe");
+            string exePath = Path.Combine(Path.GetFullPath("."), "CreatorCompanion.exe");
             VRCLibLogger.LogInfo("Restarting " + exePath);
             // The "runas" verb needs UseShellExecute to be true in order to raise the elevation
             // prompt.
