@@ -164,7 +164,7 @@ public class EditorTests : AppTests
     }
 
     [Fact]
-    public async Task Part002FindsListsOpensAndRunsTheEditor()
+    public async Task CreatorCompanionCoreFindsListsOpensAndRunsTheEditor()
     {
         var work = WorkingFolderWithEditor();
         var hub = Path.Combine(work, "Unity", "Hub", "UnityHub");

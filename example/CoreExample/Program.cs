@@ -1,4 +1,4 @@
-// Part 002 as a library: finds git and the editors, reads a package manifest address, and asks whether an update
+// VRC.CreatorCompanion.Core as a library: finds git and the editors, reads a package manifest address, and asks whether an update
 // is out. The addresses come from settings.json (see the README).
 using System;
 using VRC.CreatorCompanion.Core;

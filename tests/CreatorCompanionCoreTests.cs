@@ -7,7 +7,7 @@ using VRC.CreatorCompanion.Core;
 using VRC.PackageManagement.Core;
 using Xunit;
 
-public class Part002Tests : TestHome
+public class CreatorCompanionCoreTests : TestHome
 {
     static string UpdateFolder => Path.Combine(RepoRoot, "stubs", "Installer", "bin", "update");
 
