@@ -7,8 +7,8 @@ using VRC.PackageManagement.UI;
 using Xunit;
 
 /// <summary>
-/// The widgets in RadialFill.cs and ManageProjectPackagesView.cs, and the modal dialog, on the engine's frames, made as the scene
-/// would hold them.
+/// The widgets in RadialFill.cs and ManageProjectPackagesView.cs, and the modal dialog, on the engine's frames, made
+/// as the scene would hold them.
 /// </summary>
 public class WidgetTests : TestHome
 {
